@@ -12,7 +12,7 @@ using Xunit;
 
 namespace OneDrivePathChecker.Tests
 {
-    /// <summary>Jobs of the licence module, on the real stores (two files and the registry value).</summary>
+    /// <summary>Start, activation, revalidation and stores of the licence module, on the real stores (two files and the registry value).</summary>
     public class LicenseTests : IDisposable
     {
         private const string RegistryKeyPath = @"Software\Talvedex Consulting\OneDrivePathChecker";
